@@ -9,7 +9,7 @@ using System.Data;
 
 namespace AdrDawa
 {
-    class clsDawa
+    public class clsDawa
     {
         static WebClient cli;
 
