@@ -154,6 +154,7 @@ namespace AdrDawa
         /// </summary>
         public static int GetVej(DataSet ds, long komnr, Action<String> msg)
         {
+            WebResponse rres = null;
             try
             {
 
@@ -182,7 +183,7 @@ namespace AdrDawa
                 string r = "http://dawa.aws.dk/vejstykker?kommunekode=" + komnr.ToString("0000");
 
                 WebRequest rreq = WebRequest.Create(r);
-                WebResponse rres = rreq.GetResponse();
+                rres = rreq.GetResponse();
                 StreamReader rsr = new StreamReader(rres.GetResponseStream());
                 JArray result = JArray.Parse(rsr.ReadToEnd());
 
@@ -222,6 +223,7 @@ namespace AdrDawa
             catch (Exception ex)
             {
                 if (msg != null) msg("Fejl i AWS.GetVej " + ex.Message);
+                if (rres != null) rres.Close();
             }
 
             return 0;
@@ -809,9 +811,9 @@ namespace AdrDawa
         {
             foreach (DataRow row in dt.Rows)
             {
-                // This only fetches for rows where MAT or KOMEJD is empty, so rows that are
-                // already complete cost no request.
-                if (row["mat"].ToString() == "" || row["komejd"].ToString() == "")
+                // This only fetches for rows where MAT (a single space when the event had no
+                // parcel) or KOMEJD is empty, so rows that are already complete cost no request.
+                if (row["mat"].ToString().Trim() == "" || row["komejd"].ToString() == "")
                 {
                     String h = "http://dawa.aws.dk/adgangsadresser/?format=csv&id=" + row["bbrguid"];
                     WebRequest hreq = (WebRequest)HttpWebRequest.Create(h);
