@@ -21,7 +21,7 @@ namespace AdrDawa
         {
             System.Collections.Generic.Dictionary<string, string> dict = new Dictionary<string, string>();
             string r = "http://dawa.aws.dk/adgangsadresser/reverse?format=csv&x=" + x + "&y=" + y + "&srid=" + SRID;
-            WebRequest req = (WebRequest)WebRequest.Create(r);
+            WebRequest req = WebRequest.Create(r);
             req.ContentType = "application/x-www-form-urlencoded;charset= ISO-8859-1";
             req.Method = "GET";
             req.Timeout = req.Timeout * 3;
@@ -237,7 +237,7 @@ namespace AdrDawa
             string aadrid = "";
             string r = "http://dawa.aws.dk/adgangsadresser?format=csv&husnr=" + husnr + "&vejkode=" + vejkode + "&kommunekode=" + komnr;
 
-            WebRequest req = (WebRequest)HttpWebRequest.Create(r);
+            WebRequest req = HttpWebRequest.Create(r);
             req.ContentType = "application/x-www-form-urlencoded;charset= ISO-8859-1";
             req.Method = "GET";
             req.Timeout = req.Timeout * 3;
@@ -284,7 +284,7 @@ namespace AdrDawa
 
             string r = "http://dawa.aws.dk/adresser?format=csv&adgangsadresseid=" + aadr_id;
 
-            WebRequest req = (WebRequest)HttpWebRequest.Create(r);
+            WebRequest req = HttpWebRequest.Create(r);
             req.ContentType = "application/x-www-form-urlencoded;charset= ISO-8859-1";
             req.Method = "GET";
             req.Timeout = req.Timeout * 3;
@@ -341,7 +341,7 @@ namespace AdrDawa
 
             string r = "http://dawa.aws.dk/adresser?format=csv&adgangsadresseid=" + aadr_id;
 
-            WebRequest req = (WebRequest)HttpWebRequest.Create(r);
+            WebRequest req = HttpWebRequest.Create(r);
             req.ContentType = "application/x-www-form-urlencoded;charset= ISO-8859-1";
             req.Method = "GET";
             req.Timeout = req.Timeout * 3;
@@ -377,7 +377,7 @@ namespace AdrDawa
         {
             try
             {
-                WebRequest req = (WebRequest)HttpWebRequest.Create("http://dawa.aws.dk/adresser/" + adr_uuid);
+                WebRequest req = HttpWebRequest.Create("http://dawa.aws.dk/adresser/" + adr_uuid);
                 req.Timeout = 72000000;
 
                 using (JsonTextReader jtr = new JsonTextReader(new StreamReader(req.GetResponse().GetResponseStream())))
@@ -407,7 +407,7 @@ namespace AdrDawa
         {
             try
             {
-                WebRequest req = (WebRequest)HttpWebRequest.Create("http://dawa.aws.dk/adgangsadresser/" + adr_uuid);
+                WebRequest req = HttpWebRequest.Create("http://dawa.aws.dk/adgangsadresser/" + adr_uuid);
                 req.Timeout = 72000000;
 
                 using (JsonTextReader jtr = new JsonTextReader(new StreamReader(req.GetResponse().GetResponseStream())))
@@ -491,7 +491,7 @@ namespace AdrDawa
 
                 string r = "http://dawa.aws.dk/replikering/senestesekvensnummer?format=csv";
 
-                WebRequest req = (WebRequest)HttpWebRequest.Create(r);
+                WebRequest req = HttpWebRequest.Create(r);
                 req.ContentType = "application/x-www-form-urlencoded;charset= ISO-8859-1";
                 req.Method = "GET";
                 req.Timeout = 5000000;
@@ -527,7 +527,7 @@ namespace AdrDawa
 
                     msg("Henter alle adresser");
                     r = "http://dawa.aws.dk/adgangsadresser?format=csv&srid=25832&kommunekode=" + komnr.ToString("0000");
-                    req = (WebRequest)HttpWebRequest.Create(r);
+                    req = HttpWebRequest.Create(r);
 
                     WebResponse res = req.GetResponse();
                     rdr = new CsvReader(new StreamReader(res.GetResponseStream()), true);
@@ -617,7 +617,7 @@ namespace AdrDawa
                         // addresses at senesteNummer, not a range of events.
                         r = "http://dawa.aws.dk/replikering/adgangsadresser?sekvensnummer=" + senesteNummer;
                     }
-                    req = (WebRequest)HttpWebRequest.Create(r);
+                    req = HttpWebRequest.Create(r);
                     req.Timeout = 72000000;
                     WebResponse res = req.GetResponse();
                     StreamReader sr = new StreamReader(res.GetResponseStream());
@@ -816,7 +816,7 @@ namespace AdrDawa
                 if (row["mat"].ToString().Trim() == "" || row["komejd"].ToString() == "")
                 {
                     String h = "http://dawa.aws.dk/adgangsadresser/?format=csv&id=" + row["bbrguid"];
-                    WebRequest hreq = (WebRequest)HttpWebRequest.Create(h);
+                    WebRequest hreq = HttpWebRequest.Create(h);
                     hreq.ContentType = "application/x-www-form-urlencoded;charset= ISO-8859-1";
                     hreq.Method = "GET";
                     hreq.Timeout = hreq.Timeout * 3;
@@ -850,7 +850,7 @@ namespace AdrDawa
             long mindste = 0;
 
             String r = "http://dawa.aws.dk/replikering/adgangsadresser/haendelser?tidspunktfra=" + dt.ToString("yyyy-MM-dd") + "&tidspunkttil=" + dt.AddDays(2).ToString("yyyy-MM-dd");
-            WebRequest req = (WebRequest)HttpWebRequest.Create(r);
+            WebRequest req = HttpWebRequest.Create(r);
             req.Timeout = 72000000;
 
             using (JsonTextReader jtr = new JsonTextReader(new StreamReader(req.GetResponse().GetResponseStream())))
