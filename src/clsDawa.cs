@@ -42,9 +42,8 @@ namespace AdrDawa
 
         public static int GeokodAdr(DataSet ds, String adrText)
         {
-            string s, husnr, vejnavn, postnr = "", id = "";
+            string husnr, vejnavn, postnr = "", id = "";
             int kendtPostnr = 0;
-            s = adrText;
             husnr = "";
             vejnavn = "";
 
@@ -71,7 +70,7 @@ namespace AdrDawa
             {
                 // The text is expected as "street housenumber[ letter], postal code". Without a
                 // comma nothing is looked up and only the current row count is returned.
-                string[] ss = s.Split(new char[1] { ',' });
+                string[] ss = adrText.Split(',');
                 if (ss.Length > 1)
                 {
                     postnr = ss[ss.Length - 1].Trim();
@@ -88,7 +87,7 @@ namespace AdrDawa
                         {
                             husnr = husnr.Replace("  ", " ");
                         }
-                        string[] hss = husnr.Split(new char[1] { ' ' });
+                        string[] hss = husnr.Split(' ');
                         if (hss.Length > 1)
                         {
                             husnr = hss[0];
@@ -121,8 +120,7 @@ namespace AdrDawa
             // it as one row to "adr".
             if (id.Length > 0) // foerste gang naar adr-id kendes
             {
-                string r = "http://dawa.aws.dk/adresser?format=csv&id=" + id;
-                r = "http://dawa.aws.dk/adresser?id=" + id;
+                string r = "http://dawa.aws.dk/adresser?id=" + id;
                 JArray result = JArray.Parse(cli.DownloadString(r));
                 if (result.Count > 0)
                 {
@@ -861,7 +859,6 @@ namespace AdrDawa
                     {
                         JObject jsonOb = JObject.Load(jtr);
                         DawaAADSek aadsek = jsonOb.ToObject<DawaAADSek>();
-                        String x1 = aadsek.tidspunkt.ToString();
                         retval = long.Parse(aadsek.sekvensnummer);
                         // mindste == 0 marks "not set yet", so the first number found is always
                         // taken.
