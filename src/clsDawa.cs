@@ -187,12 +187,12 @@ namespace AdrDawa
 
                 for (int i = 0; i < result.Count; i++)
                 {
-                    DawaVej rstr = JsonConvert.DeserializeObject<DawaVej>(result[i].ToString());
-                    if (rstr.postnumre.Length == 0)
+                    DawaVej vej = JsonConvert.DeserializeObject<DawaVej>(result[i].ToString());
+                    if (vej.postnumre.Length == 0)
                     {
                         DataRow vrow = veje.NewRow();
-                        vrow["VEJKODE"] = rstr.kode;
-                        vrow["VEJNAVN"] = rstr.navn;
+                        vrow["VEJKODE"] = vej.kode;
+                        vrow["VEJNAVN"] = vej.navn;
                         vrow["KOMNR"] = komnr;
                         vrow["POSTNR"] = 0;
                         vrow["POSTDIST"] = "";
@@ -201,13 +201,13 @@ namespace AdrDawa
                     }
                     else
                     {
-                        for (int j = 0; j < rstr.postnumre.Length; j++)
+                        for (int j = 0; j < vej.postnumre.Length; j++)
                         {
                             DataRow vrow = veje.NewRow();
-                            vrow["VEJKODE"] = rstr.kode;
-                            vrow["VEJNAVN"] = rstr.navn;
-                            vrow["POSTNR"] = rstr.postnumre[j].nr;
-                            vrow["POSTDIST"] = rstr.postnumre[j].navn;
+                            vrow["VEJKODE"] = vej.kode;
+                            vrow["VEJNAVN"] = vej.navn;
+                            vrow["POSTNR"] = vej.postnumre[j].nr;
+                            vrow["POSTDIST"] = vej.postnumre[j].navn;
                             vrow["KOMNR"] = komnr;
                             veje.Rows.Add(vrow);
                             vejcount++;
@@ -844,7 +844,7 @@ namespace AdrDawa
         public static Int64 GetSekvens(DateTime dt)
         {
 
-            long retval = 0;
+            long nummer = 0;
             long mindste = 0;
 
             String r = "http://dawa.aws.dk/replikering/adgangsadresser/haendelser?tidspunktfra=" + dt.ToString("yyyy-MM-dd") + "&tidspunkttil=" + dt.AddDays(2).ToString("yyyy-MM-dd");
@@ -859,12 +859,12 @@ namespace AdrDawa
                     {
                         JObject jsonOb = JObject.Load(jtr);
                         DawaAADSek aadsek = jsonOb.ToObject<DawaAADSek>();
-                        retval = long.Parse(aadsek.sekvensnummer);
+                        nummer = long.Parse(aadsek.sekvensnummer);
                         // mindste == 0 marks "not set yet", so the first number found is always
                         // taken.
-                        if (retval < mindste || mindste == 0)
+                        if (nummer < mindste || mindste == 0)
                         {
-                            mindste = retval;
+                            mindste = nummer;
                         }
                     }
                 }
@@ -887,8 +887,8 @@ namespace AdrDawa
             {
                 
                 string st = s;
-                string m = "0123456789,.-";
-                int li = st.IndexOfAny("0123456789,.-".ToCharArray());
+                string numberChars = "0123456789,.-";
+                int li = st.IndexOfAny(numberChars.ToCharArray());
                 // li > 0 and not >= 0: when the number already starts at index 0 there is nothing
                 // to cut, and -1 means there are no digits at all, so the later parse fails and 0
                 // is returned.
@@ -899,7 +899,7 @@ namespace AdrDawa
                 st = st.Trim();
                 for (int i = 0; i < st.Length; i++)
                 {
-                    if (m.IndexOf(st.Substring(i, 1)) < 0)
+                    if (numberChars.IndexOf(st.Substring(i, 1)) < 0)
                     {
                         st = st.Substring(0, i);
                         break;
